@@ -37,7 +37,7 @@ public sealed class StrokeCaptureBuffer
         _deviceKind = deviceKind;
         _baseWidth = baseWidth;
         // Pressure is recorded only for pen or touch input when it is both enabled and supported.
-        _hasPressure = deviceKind == InkDeviceKind.PenOrTouch && pressureEnabled && pressureSupported;
+        _hasPressure = deviceKind == InkDeviceKind.Stylus && pressureEnabled && pressureSupported;
         _lastTimeMs = 0;
         _isActive = true;
     }

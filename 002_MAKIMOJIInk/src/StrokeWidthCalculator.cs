@@ -18,7 +18,7 @@ public static class StrokeWidthCalculator
             throw new ArgumentOutOfRangeException(nameof(baseWidth));
         }
 
-        if (!pressureEnabled || deviceKind != InkDeviceKind.PenOrTouch || !hasPressure)
+        if (!pressureEnabled || deviceKind != InkDeviceKind.Stylus || !hasPressure)
         {
             return baseWidth;
         }

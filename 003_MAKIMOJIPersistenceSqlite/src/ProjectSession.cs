@@ -858,7 +858,7 @@ namespace MAKIMOJI.Persistence.Sqlite {
         /// rejected here rather than stored.
         /// </summary>
         public void SetGlyphStatus(int codepoint, GlyphStatus status) {
-            if (status != GlyphStatus.Empty && status != GlyphStatus.Drawn && status != GlyphStatus.Approved) {
+            if (status != GlyphStatus.Missing && status != GlyphStatus.Completed && status != GlyphStatus.Review) {
                 throw new ArgumentOutOfRangeException("status");
             }
             DateTime updatedUtc = DateTime.UtcNow;
