@@ -224,8 +224,8 @@ public static class PointEraseProcessor
             return;
         }
 
-        // Solves |start + t*d - center|^2 = r^2 for t; the roots bound the part inside the circle
-        // and are clamped to 0..1.
+        // Solves |start + t*d - center|^2 = r^2 for t; the roots bound the part inside the circle,
+        // and only the part of it that lies within 0..1 is kept.
         var b = 2.0 * (fx * dx + fy * dy);
         var c = fx * fx + fy * fy - radiusSquared;
         var discriminant = b * b - 4.0 * a * c;
@@ -323,10 +323,14 @@ public static class PointEraseProcessor
         return merged;
     }
 
+    /// <summary>
+    /// Adds the part of start..end that overlaps 0..1, as TryGetLinearRange does; a range wholly
+    /// beyond either end of the segment adds nothing.
+    /// </summary>
     private static void AddClampedInterval(List<Interval> intervals, double start, double end)
     {
-        var from = Math.Max(0.0, Math.Min(1.0, Math.Min(start, end)));
-        var to = Math.Max(0.0, Math.Min(1.0, Math.Max(start, end)));
+        var from = Math.Max(0.0, Math.Min(start, end));
+        var to = Math.Min(1.0, Math.Max(start, end));
         if (from <= to + Epsilon)
         {
             intervals.Add(new Interval(from, to));
