@@ -34,6 +34,7 @@ internal static class Program
                 var history = new UndoRedoHistory();
                 var transform = CanvasTransform.Create(800, 600);
                 var buffer = new StrokeCaptureBuffer();
+                // A horizontal line of mouse pixels, 30 apart, across the middle of the canvas.
                 buffer.Begin(codepoint, InkDeviceKind.Mouse, (float)session.ProjectInfo.DefaultBrushWidth, session.ProjectInfo.PressureEnabled);
                 for (int x = 200; x <= 470; x += 30) buffer.AddPoint(WpfInputNormalizer.FromMouse(new Point(x, 300), transform, (uint)x));
                 InkStroke stroke = buffer.Complete();
@@ -51,11 +52,9 @@ internal static class Program
                         runs.Select(run => string.Format(CultureInfo.InvariantCulture, "{0:0.0}-{1:0.0}", run[0].X, run[run.Count - 1].X))));
                 }
 
-                history.Undo();
-                history.Undo();
+                history.Undo(); history.Undo();
                 Console.WriteLine("after undo: " + StatusOf(session, codepoint));
-                history.Redo();
-                history.Redo();
+                history.Redo(); history.Redo();
                 Console.WriteLine("after redo: " + StatusOf(session, codepoint));
 
                 var order = CharsetLoader.Load(session.ProjectInfo.CharsetVersion).ManualOrder
