@@ -34,8 +34,8 @@ internal static class Program
                 var history = new UndoRedoHistory();
                 var transform = CanvasTransform.Create(800, 600);
                 var buffer = new StrokeCaptureBuffer();
-                // A horizontal line of mouse pixels, 30 apart, across the middle of the canvas.
                 buffer.Begin(codepoint, InkDeviceKind.Mouse, (float)session.ProjectInfo.DefaultBrushWidth, session.ProjectInfo.PressureEnabled);
+                // A horizontal line of mouse pixels, 30 apart, across the middle of the canvas.
                 for (int x = 200; x <= 470; x += 30) buffer.AddPoint(WpfInputNormalizer.FromMouse(new Point(x, 300), transform, (uint)x));
                 InkStroke stroke = buffer.Complete();
                 long strokeId = session.AppendStroke(stroke);
