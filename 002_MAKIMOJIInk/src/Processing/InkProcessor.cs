@@ -226,9 +226,9 @@ public static class InkProcessor
         // Outline order is start cap, left side forward, end cap, right side backward, forming one
         // closed ring; reordering would self-intersect the polygon.
         List<Point> polygon = new(left.Count + right.Count + 12);
-        AddRoundCap(polygon, new Point(points[0].X, points[0].Y), left[0], right[0], false);
+        AddRoundCap(polygon, new Point(points[0].X, points[0].Y), right[0], left[0], true);
         polygon.AddRange(left);
-        AddRoundCap(polygon, new Point(points[points.Count - 1].X, points[points.Count - 1].Y), right[right.Count - 1], left[left.Count - 1], true);
+        AddRoundCap(polygon, new Point(points[points.Count - 1].X, points[points.Count - 1].Y), left[left.Count - 1], right[right.Count - 1], true);
         for (int i = right.Count - 1; i >= 0; i--)
             polygon.Add(right[i]);
         return polygon;
@@ -251,13 +251,14 @@ public static class InkProcessor
         double radius = Distance(center, from);
         double fromAngle = Math.Atan2(from.Y - center.Y, from.X - center.X);
         double toAngle = Math.Atan2(to.Y - center.Y, to.X - center.X);
-        // Delta is wrapped into (-pi, pi] so the cap takes the short way round; reverse flips it
-        // for the end cap. Only interior arc points are added, the endpoints come from the side
-        // lists.
+        // Delta is wrapped into (-pi, pi]. A cap joins two opposite side points, so its size is pi
+        // and rounding alone would pick the sign; reverse sets it to negative, the way the outline
+        // ring runs round both stroke ends. Only interior arc points are added, the endpoints come
+        // from the side lists.
         double delta = toAngle - fromAngle;
         while (delta < 0) delta += Math.PI * 2;
         if (delta > Math.PI) delta -= Math.PI * 2;
-        if (reverse) delta = -delta;
+        delta = reverse ? -Math.Abs(delta) : Math.Abs(delta);
         const int segments = 6;
         for (int i = 1; i < segments; i++)
         {
