@@ -31,7 +31,7 @@ public readonly struct CanvasTransform
         // Example: 800x600 pixels gives scale 0.6 and origin (100, 0).
         var pixels = Math.Min(pixelWidth, pixelHeight);
         return new CanvasTransform(
-            pixels / 1000.0,
+            pixels / InkBootstrap.LogicalCanvasSize,
             (pixelWidth - pixels) / 2.0,
             (pixelHeight - pixels) / 2.0);
     }

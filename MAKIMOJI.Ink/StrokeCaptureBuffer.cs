@@ -18,7 +18,7 @@ public sealed class StrokeCaptureBuffer
     private bool _isActive;
 
     public bool IsActive => _isActive;
-    public bool IsAtPointLimit => _isActive && _points.Count >= 100_000;
+    public bool IsAtPointLimit => _isActive && _points.Count >= ProjectFormat.MaximumPointsPerBlob;
 
     public void Begin(
         int codepoint,
@@ -27,7 +27,7 @@ public sealed class StrokeCaptureBuffer
         bool pressureEnabled,
         bool pressureSupported = true)
     {
-        if (baseWidth < 8f || baseWidth > 60f)
+        if (baseWidth < InkDefaults.MinimumBrushWidth || baseWidth > InkDefaults.MaximumBrushWidth)
         {
             throw new ArgumentOutOfRangeException(nameof(baseWidth), "Brush width must be within 8..60.");
         }
@@ -49,7 +49,7 @@ public sealed class StrokeCaptureBuffer
             throw new InvalidOperationException("A stroke has not been started.");
         }
 
-        if (_points.Count >= 100_000)
+        if (_points.Count >= ProjectFormat.MaximumPointsPerBlob)
         {
             throw new InvalidOperationException("The stroke reached the maximum point count.");
         }

@@ -29,11 +29,11 @@ public static class InkProcessor
         {
             if (!candidateStroke.IsActive || candidateStroke.Codepoint != codepoint) continue;
             originalPointBudget += candidateStroke.OriginalPoints.Count;
-            if (originalPointBudget > 200000)
+            if (originalPointBudget > ProjectFormat.MaximumProcessingInputPointsPerGlyph)
                 throw new InkProcessingLimitException("The glyph exceeds the safe processing point budget.");
         }
 
-        if (eraseEvents.Count > 2048)
+        if (eraseEvents.Count > ProjectFormat.MaximumEraseEventsPerGlyph)
             throw new InkProcessingLimitException("The glyph exceeds the safe erase-event budget.");
 
         List<IReadOnlyList<Point>> originalPolygons = [];
@@ -52,10 +52,10 @@ public static class InkProcessor
                 IReadOnlyList<InkPoint> smoothed = Smooth(resampled, settings.CorrectionStrength);
                 IReadOnlyList<InkPoint> pressureAdjusted = SmoothPressure(smoothed, settings.CorrectionStrength);
                 IReadOnlyList<Point> polygon = BuildOutline(pressureAdjusted, stroke, settings);
-                if (originalPolygons.Count >= 4096)
+                if (originalPolygons.Count >= ProjectFormat.MaximumDerivedContoursPerGlyph)
                     throw new InkProcessingLimitException("The glyph exceeds the safe contour budget.");
                 outlinePointBudget += polygon.Count;
-                if (outlinePointBudget > 250000)
+                if (outlinePointBudget > ProjectFormat.MaximumDerivedPointsPerGlyph)
                     throw new InkProcessingLimitException("The glyph exceeds the safe geometry point budget.");
                 originalPolygons.Add(polygon);
             }
@@ -71,8 +71,8 @@ public static class InkProcessor
             transformed.Add(polygon.Select(point => ApplyTransform(point, transform, settings)).ToArray());
 
         IReadOnlyList<OutlineContour> contours = UnionAndFlatten(transformed);
-        if (contours.Count > 4096
-            || contours.Sum(static contour => contour.Points.Count) > 250000)
+        if (contours.Count > ProjectFormat.MaximumDerivedContoursPerGlyph
+            || contours.Sum(static contour => contour.Points.Count) > ProjectFormat.MaximumDerivedPointsPerGlyph)
             throw new InkProcessingLimitException("The processed glyph exceeds the safe output geometry budget.");
         return new ProcessedGlyph(codepoint, contours);
     }
