@@ -280,7 +280,7 @@ namespace MAKIMOJI.Persistence.Sqlite
             // stored path agree only for the same resolved path.
             string fullPath = Path.GetFullPath(projectPath);
             // The extension is compared case-insensitively, so "A.MKMJ" is accepted.
-            if (!string.Equals(Path.GetExtension(fullPath), ".mkmj", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetExtension(fullPath), ProjectFormat.ProjectExtension, StringComparison.OrdinalIgnoreCase))
             {
                 throw new ArgumentException("MAKIMOJI project files must use the .mkmj extension.", "projectPath");
             }
@@ -300,15 +300,15 @@ namespace MAKIMOJI.Persistence.Sqlite
             {
                 ProjectUuid = Guid.NewGuid(),
                 Title = title,
-                FormatVersion = 1,
-                CharsetVersion = 2,
+                FormatVersion = ProjectFormat.CurrentVersion,
+                CharsetVersion = ProjectFormat.CurrentCharsetVersion,
                 CreatedUtc = now,
                 UpdatedUtc = now,
-                AppVersion = "1.0.0",
+                AppVersion = ProjectFormat.AppVersion,
                 ReferenceFont = "Yu Gothic",
                 ReferenceOpacity = 0.15,
                 CorrectionStrength = 35,
-                DefaultBrushWidth = 26d,
+                DefaultBrushWidth = ProjectFormat.DefaultBrushWidth,
                 PressureEnabled = true,
                 LastPreviewText = string.Empty
             };
@@ -502,7 +502,7 @@ namespace MAKIMOJI.Persistence.Sqlite
                     // file reports a version error and not a validation error on a column that
                     // changed.
                     int formatVersion = Convert.ToInt32(reader["format_version"], CultureInfo.InvariantCulture);
-                    if (formatVersion != 1)
+                    if (formatVersion != ProjectFormat.CurrentVersion)
                     {
                         throw new UnsupportedProjectVersionException(fullPath, formatVersion);
                     }
@@ -538,7 +538,7 @@ namespace MAKIMOJI.Persistence.Sqlite
                     // comparisons.
                     if (referenceOpacity < 0 || referenceOpacity > 0.5 ||
                         correctionStrength < 0 || correctionStrength > 100 ||
-                        defaultBrushWidth < 8 || defaultBrushWidth > 60)
+                        defaultBrushWidth < ProjectFormat.MinimumBrushWidth || defaultBrushWidth > ProjectFormat.MaximumBrushWidth)
                     {
                         throw new InvalidDataException("Project settings are outside the v1 validation range.");
                     }
@@ -623,8 +623,8 @@ namespace MAKIMOJI.Persistence.Sqlite
 
             // Per-glyph counts are capped before any blob is decoded, so an oversized table fails
             // cheaply.
-            ValidateChildRowCounts(connection, "stroke", "glyph_codepoint", 2048, expectedCodepoints);
-            ValidateChildRowCounts(connection, "erase_event", "glyph_codepoint", 2048, expectedCodepoints);
+            ValidateChildRowCounts(connection, "stroke", "glyph_codepoint", ProjectFormat.MaximumStrokesPerGlyph, expectedCodepoints);
+            ValidateChildRowCounts(connection, "erase_event", "glyph_codepoint", ProjectFormat.MaximumEraseEventsPerGlyph, expectedCodepoints);
             // This one budget covers both stroke points and erase-path points across the whole
             // project.
             int totalPoints = 0;
@@ -643,7 +643,7 @@ namespace MAKIMOJI.Persistence.Sqlite
                         int hasPressure = Convert.ToInt32(reader["has_pressure"], CultureInfo.InvariantCulture);
                         if (!expectedCodepoints.Contains(codepoint) ||
                             (deviceKind != 0 && deviceKind != 1) ||
-                            baseWidth < 8 || baseWidth > 60 || float.IsNaN(baseWidth) || float.IsInfinity(baseWidth) ||
+                            baseWidth < ProjectFormat.MinimumBrushWidth || baseWidth > ProjectFormat.MaximumBrushWidth || float.IsNaN(baseWidth) || float.IsInfinity(baseWidth) ||
                             (hasPressure != 0 && hasPressure != 1) ||
                             (deviceKind == 0 && hasPressure != 0))
                         {
@@ -723,7 +723,7 @@ namespace MAKIMOJI.Persistence.Sqlite
             try { total = checked(current + additional); }
             catch (OverflowException ex) { throw new InvalidDataException("The project point budget overflowed.", ex); }
             // A total of exactly 2,000,000 points is allowed.
-            if (total > 2000000)
+            if (total > ProjectFormat.MaximumTotalPointsPerProject)
                 throw new InvalidDataException("The project exceeds the maximum decoded point budget.");
             return total;
         }

@@ -124,7 +124,7 @@ namespace MAKIMOJI.Persistence.Sqlite {
         public long AppendStroke(InkStroke stroke) {
             if (stroke == null) throw new ArgumentNullException("stroke");
             // Same 8..60 range that ValidateProjectSettings enforces for the default brush width.
-            if (stroke.BaseWidth < 8f || stroke.BaseWidth > 60f) throw new ArgumentOutOfRangeException("BaseWidth", "Brush width must be within 8..60.");
+            if (stroke.BaseWidth < ProjectFormat.MinimumBrushWidth || stroke.BaseWidth > ProjectFormat.MaximumBrushWidth) throw new ArgumentOutOfRangeException("BaseWidth", "Brush width must be within 8..60.");
             if (stroke.DeviceKind != InkDeviceKind.Mouse && stroke.DeviceKind != InkDeviceKind.Stylus) throw new ArgumentOutOfRangeException("DeviceKind", "The stroke device kind is not supported.");
             // Only Stylus strokes may carry pressure. LoadStrokes relies on this and drops
             // pressure for anything read back as Mouse.
@@ -154,7 +154,7 @@ namespace MAKIMOJI.Persistence.Sqlite {
                     // The 2048 cap counts inactive strokes too, because undone strokes stay in the
                     // table. LoadStrokes refuses a glyph with more than 2048 rows, so this cap
                     // keeps stored data loadable.
-                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) >= 2048) {
+                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) >= ProjectFormat.MaximumStrokesPerGlyph) {
                         throw new InvalidOperationException("The glyph reached the maximum stroke count.");
                     }
                 }
@@ -273,7 +273,7 @@ namespace MAKIMOJI.Persistence.Sqlite {
                     count.Parameters.AddWithValue("@codepoint", eraseEvent.Codepoint);
                     // Same 2048 cap as strokes. It counts inactive rows too and matches the limit
                     // in LoadEraseEvents.
-                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) >= 2048)
+                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) >= ProjectFormat.MaximumEraseEventsPerGlyph)
                         throw new InvalidOperationException("The glyph reached the maximum erase-event count.");
                 }
                 using (SQLiteCommand order = connection.CreateCommand()) {
@@ -333,7 +333,7 @@ namespace MAKIMOJI.Persistence.Sqlite {
                     count.Parameters.AddWithValue("@codepoint", codepoint);
                     // Rejects more than 2048 rows before decoding any blobs. Exactly 2048 is
                     // allowed, which matches the write-side cap.
-                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) > 2048)
+                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) > ProjectFormat.MaximumEraseEventsPerGlyph)
                         throw new InvalidDataException("The project contains too many erase events for one glyph.");
                 }
                 using (SQLiteCommand command = _connection.CreateCommand()) {
@@ -583,7 +583,7 @@ namespace MAKIMOJI.Persistence.Sqlite {
                     count.Parameters.AddWithValue("@codepoint", codepoint);
                     // Guards against a file holding more rows than AppendStroke would ever allow.
                     // This check runs before any points blob is decoded.
-                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) > 2048)
+                    if (Convert.ToInt32(count.ExecuteScalar(), CultureInfo.InvariantCulture) > ProjectFormat.MaximumStrokesPerGlyph)
                         throw new InvalidDataException("The project contains too many strokes for one glyph.");
                 }
                 using (SQLiteCommand command = _connection.CreateCommand()) {
@@ -944,7 +944,7 @@ namespace MAKIMOJI.Persistence.Sqlite {
             if (referenceOpacity < 0d || referenceOpacity > 0.5 || double.IsNaN(referenceOpacity) || double.IsInfinity(referenceOpacity))
                 throw new ArgumentOutOfRangeException("referenceOpacity");
             if (correctionStrength < 0 || correctionStrength > 100) throw new ArgumentOutOfRangeException("correctionStrength");
-            if (defaultBrushWidth < 8d || defaultBrushWidth > 60d || double.IsNaN(defaultBrushWidth) || double.IsInfinity(defaultBrushWidth))
+            if (defaultBrushWidth < ProjectFormat.MinimumBrushWidth || defaultBrushWidth > ProjectFormat.MaximumBrushWidth || double.IsNaN(defaultBrushWidth) || double.IsInfinity(defaultBrushWidth))
                 throw new ArgumentOutOfRangeException("defaultBrushWidth");
         }
 
