@@ -136,18 +136,9 @@ public static class InkProcessor
         // strokes are not shortened by up to one spacing.
         if (Distance(result[result.Count - 1], points[points.Count - 1]) > 0.001)
             result.Add(points[points.Count - 1]);
-        IReadOnlyList<InkPoint> safeResult;
         if (result.Count < 2)
-        {
-            InkPoint[] compatibilityManifest = [points[0], points[points.Count - 1]];
-            safeResult = compatibilityManifest;
-        }
-        else
-        {
-            safeResult = result;
-        }
-
-        return safeResult;
+            return [points[0], points[points.Count - 1]];
+        return result;
     }
 
     private static IReadOnlyList<InkPoint> Smooth(IReadOnlyList<InkPoint> points, int strength)
