@@ -605,15 +605,14 @@ namespace MAKIMOJI.Persistence.Sqlite {
                             // Stylus and every other value as Mouse. Pressure is kept only for
                             // Stylus rows, so a Mouse row keeps the AppendStroke rule that mouse
                             // strokes carry no pressure.
-                            bool hasPressure = deviceKind == 1;
-                            InkDeviceKind inkDeviceKind = hasPressure ? InkDeviceKind.Stylus : InkDeviceKind.Mouse;
+                            bool isStylus = deviceKind == 1;
                             result.Add(new InkStroke {
                                 Id = Convert.ToInt64(reader["stroke_id"], CultureInfo.InvariantCulture),
                                 Codepoint = codepoint,
                                 StrokeIndex = Convert.ToInt32(reader["stroke_index"], CultureInfo.InvariantCulture),
-                                DeviceKind = inkDeviceKind,
+                                DeviceKind = isStylus ? InkDeviceKind.Stylus : InkDeviceKind.Mouse,
                                 BaseWidth = Convert.ToSingle(reader["base_width"], CultureInfo.InvariantCulture),
-                                HasPressure = hasPressure && Convert.ToInt32(reader["has_pressure"], CultureInfo.InvariantCulture) != 0,
+                                HasPressure = isStylus && Convert.ToInt32(reader["has_pressure"], CultureInfo.InvariantCulture) != 0,
                                 IsActive = Convert.ToInt32(reader["is_active"], CultureInfo.InvariantCulture) != 0,
                                 EditSequence = reader["edit_sequence"] == DBNull.Value ? (long?)null :
                                     Convert.ToInt64(reader["edit_sequence"], CultureInfo.InvariantCulture),
